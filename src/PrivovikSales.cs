@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
+using System.Text;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Printing;
@@ -8,6 +11,65 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace Privovik.Pos {
+    /// <summary>
+    /// One sale as a receipt shows it. Summary is [sold, method, total, phone, location,
+    /// cash_given] and each line is [name, qty, price], as Shop.ReadReceipt reads them; amounts
+    /// are formatted with Shop.Money.
+    /// </summary>
+    internal sealed class SaleReceipt {
+        internal readonly string Merchant, Logo, Phone, Location, Reference, Date, Method, Total, Given, Change;
+        internal readonly List<string[]> Lines;
+        internal SaleReceipt(string merchant, string logo, long id, string[] summary, List<string[]> lines) {
+            Merchant = merchant; Logo = logo; Lines = lines;
+            Reference = "DB-" + id.ToString("D6");
+            Date = DateTimeOffset.Parse(summary[0], CultureInfo.InvariantCulture).ToLocalTime().ToString("g");
+            Method = summary[1]; Total = Shop.Money(summary[2]); Phone = summary[3]; Location = summary[4];
+            // SQL NULL reads as "", which means no cash was given.
+            if (summary[5] != "") { Given = Shop.Money(summary[5]); Change = Shop.Money(long.Parse(summary[5]) - long.Parse(summary[2])); }
+        }
+        /// <summary>
+        /// Quantity times unit price, e.g. 3 × 12000 cents gives "360.00".
+        /// </summary>
+        internal static string Extension(string[] line) { return Shop.Money(checked(long.Parse(line[1]) * long.Parse(line[2]))); }
+        internal string PlainText() {
+            var text = new StringBuilder();
+            text.AppendLine(Merchant);
+            if (Phone.Length > 0) text.AppendLine("Tel. " + Phone);
+            if (Location.Length > 0) text.AppendLine(Location);
+            text.AppendLine("Sales receipt " + Reference).AppendLine(Date).AppendLine();
+            foreach (string[] line in Lines) text.AppendLine(line[0]).AppendLine("  " + line[1] + " × KSh " + Shop.Money(line[2]) + " = KSh " + Extension(line));
+            text.AppendLine().AppendLine((Method.StartsWith("Credit") ? "TOTAL ON CREDIT KSh " : "TOTAL PAID KSh ") + Total).AppendLine("Payment method: " + Method);
+            if (Given != null) text.AppendLine("Cash given: KSh " + Given).AppendLine("Change: KSh " + Change);
+            return text.AppendLine().Append("Thank you for shopping with us.").ToString();
+        }
+    }
+    /// <summary>
+    /// Sales of the `days` days ending lastDay (never after today). Days match on the first ten
+    /// characters of `sold`, as Overview does. Amounts are in cents; Items rows are [name,
+    /// quantity sold, sales].
+    /// </summary>
+    internal sealed class SalesSummary {
+        internal readonly DateTime Start, End;
+        internal readonly long Total, Receipts, Cash, Mobile, Credit;
+        internal readonly List<string[]> Items;
+        internal SalesSummary(Shop shop, int days, DateTime lastDay, DateTime today) {
+            End = lastDay.Date > today.Date ? today.Date : lastDay.Date;
+            Start = End.AddDays(1 - days);
+            string[] sums = shop.Db.Run("SELECT COALESCE(SUM(total),0),COUNT(*),COALESCE(SUM(CASE WHEN method='Cash' THEN total END),0),COALESCE(SUM(CASE WHEN method='M-Pesa' THEN total END),0),COALESCE(SUM(CASE WHEN method='Credit' THEN total END),0) FROM sale WHERE substr(sold,1,10) BETWEEN ? AND ?", Iso(Start), Iso(End))[0];
+            Total = long.Parse(sums[0]); Receipts = long.Parse(sums[1]); Cash = long.Parse(sums[2]); Mobile = long.Parse(sums[3]); Credit = long.Parse(sums[4]);
+            Items = shop.Db.Run("SELECT line.name,SUM(qty),SUM(qty*price) FROM line JOIN sale ON sale.id=line.sale_id WHERE substr(sold,1,10) BETWEEN ? AND ? GROUP BY line.name ORDER BY 3 DESC,1", Iso(Start), Iso(End));
+        }
+        internal static string Iso(DateTime date) { return date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture); }
+        /// <summary>
+        /// Writes the item rows as CSV, sales as plain numbers such as 1500.00.
+        /// </summary>
+        internal void Save(string path) {
+            var csv = new StringBuilder("Item,Quantity sold,Sales (KSh)\r\n");
+            foreach (string[] item in Items) csv.Append(Quote(item[0]) + "," + item[1] + "," + (long.Parse(item[2]) / 100m).ToString("0.00", CultureInfo.InvariantCulture) + "\r\n");
+            File.WriteAllText(path, csv.ToString(), new UTF8Encoding(true));
+        }
+        private static string Quote(string field) { return field.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0 ? field : "\"" + field.Replace("\"", "\"\"") + "\""; }
+    }
     internal static class ReceiptLayout {
         private static readonly Color Muted = Color.FromArgb(70, 92, 115);
         private static float Text(Graphics g, string value, float size, bool bold, Color color, RectangleF rect, bool right = false, bool center = false) {
