@@ -188,7 +188,9 @@ namespace Privovik.Pos {
             // Index is shared with PrintPage, so each print run must restart from the first line.
             document.BeginPrint += delegate { index = 0; };
             document.PrintPage += delegate(object s, PrintPageEventArgs e) {
-                RectangleF bounds = RectangleF.Intersect(e.MarginBounds, e.PageSettings.PrintableArea);
+                // Mono reports an empty printable area, and then the margins alone bound the page.
+                RectangleF area = e.PageSettings.PrintableArea;
+                RectangleF bounds = area.Width > 0 && area.Height > 0 ? RectangleF.Intersect(e.MarginBounds, area) : e.MarginBounds;
                 float available = bounds.Width * 0.72f; // 1/100 inch → points
                 if (available < 75) throw new InvalidOperationException("Printable width is too small.");
                 // The layout width is kept between 260 and 425 pt, and narrower paper scales it
