@@ -159,7 +159,16 @@ namespace Privovik.Pos {
 			foreach (char c in Path.GetInvalidFileNameChars()) name = name.Replace(c, '_');
 			string path = Path.Combine(Path.GetTempPath(), name + ".html");
 			File.WriteAllText(path, html, Encoding.UTF8);
-			Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+			OpenOnDesktop(path);
+		}
+
+		/// <summary>
+		/// Hands a link or a file to the desktop: the shell on Windows; elsewhere xdg-open, with the
+		/// target as its one argument, because Mono's shell execute no longer opens either there.
+		/// </summary>
+		internal static void OpenOnDesktop(string target) {
+			if (Environment.OSVersion.Platform == PlatformID.Win32NT) Process.Start(new ProcessStartInfo(target) { UseShellExecute = true });
+			else Process.Start(new ProcessStartInfo("xdg-open", "\"" + target.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"") { UseShellExecute = false });
 		}
 	}
 

@@ -994,8 +994,8 @@ namespace Privovik.Pos {
 				}, true));
 				actions.Controls.Add(Brand.SuccessButton("Share on WhatsApp", delegate {
 					// The receipt text is URL-escaped into the WhatsApp share link.
-					// UseShellExecute hands the link to the default browser.
-					Process.Start(new ProcessStartInfo("https://wa.me/?text=" + Uri.EscapeDataString(receipt.PlainText())) { UseShellExecute = true });
+					// The desktop (the shell on Windows, xdg-open elsewhere) hands the link to the default browser.
+					RetailLicense.OpenOnDesktop("https://wa.me/?text=" + Uri.EscapeDataString(receipt.PlainText()));
 				}));
 				actions.Controls.Add(Brand.Button("Copy receipt", delegate { Clipboard.SetText(receipt.PlainText()); }));
 				actions.Controls.Add(Brand.Button("Close", delegate { form.Close(); }));
