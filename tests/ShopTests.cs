@@ -359,6 +359,21 @@ namespace Privovik.Pos.Tests {
 				Assert.Equal(Shop.Schema.ToString(), shop.Db.One("PRAGMA user_version"));
 				Assert.Equal(2, shop.Db.Run("PRAGMA table_info(product)").Count(c => c[1] == "track_service" || c[1] == "cost"));
 			}
+			// Version 2 had no preferences, draft or receipt_details tables either. Such a backup
+			// belongs to a retail shop, which opens again after the restore.
+			string path;
+			using (var shop = Temp.Shop()) {
+				path = shop.Db.PathName;
+				string backup = Path.Combine(Temp.Folder(), "older.privovik");
+				shop.Backup(backup);
+				using (var old = new Database(backup)) {
+					foreach (string table in new[] { "preferences", "draft", "receipt_details" }) old.Run("DROP TABLE " + table);
+					old.Run("ALTER TABLE product DROP COLUMN track_service");
+					old.Run("PRAGMA user_version=2");
+				}
+				shop.Restore(backup);
+			}
+			using (var shop = new Shop(path)) Assert.Equal("retail", shop.Setting("shop_mode"));
 		}
 
 		[Fact]
