@@ -2222,7 +2222,7 @@ namespace Privovik.Pos {
 			pages.Controls.Add(range);
 			pages.Controls.Add(next);
 			left.Controls.Add(pages);
-			pages.BringToFront();
+			pages.SendToBack();
 			// Splits the usable width into columns of at least 154 px. For example, 620 px gives 4
 			// columns of 620 / 4 - 8 = 147 px tiles.
 			Action sizeCards = delegate {
@@ -2239,6 +2239,9 @@ namespace Privovik.Pos {
 					int position = rows.FindIndex(r => long.Parse(r[0]) == preferred);
 					if (position >= 0) first = position / 24 * 24;
 				}
+				// Scrolled back first, as Mono's flow layout stacks rows that it lays out above
+				// the view into one.
+				catalogue.AutoScrollPosition = Point.Empty;
 				catalogue.SuspendLayout();
 				Empty(catalogue);
 				active = null;
