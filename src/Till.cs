@@ -115,7 +115,7 @@ namespace Privovik.Pos {
 				int iconLeft = header.Width - header.Padding.Right - TextRenderer.MeasureText(header.Text, header.Font).Width - 32;
 				LoginView.Icon(e.Graphics, "contact", Brand.Navy, iconLeft, (header.Height - 22) / 2, 22);
 			};
-			nav.BackColor = Forest;
+			nav.BackColor = Brand.Navy;
 			SizeChanged += delegate { ArrangeSidebar(); };
 			ArrangeSidebar();
 			// Same reverse docking order as the masthead. The masthead goes on top, then the
@@ -2144,7 +2144,7 @@ namespace Privovik.Pos {
 			var deliveries = Label("");
 			panel.Controls.Add(deliveries);
 			var message = Label(notice);
-			message.ForeColor = Forest;
+			message.ForeColor = Brand.Navy;
 			message.Visible = notice.Length > 0;
 			panel.Controls.Add(message);
 			// Fills the details column from `selected`. With nothing selected, the owner actions
@@ -2520,11 +2520,5 @@ namespace Privovik.Pos {
 			timer.Start();
 			page.Controls.Add(bar);
 		}
-
-		/// <summary>
-		/// Used for the sidebar background and stock notices. It is the same colour as Brand.Navy.
-		/// </summary>
-		private static readonly Color Forest = Brand.Navy;
-		private static readonly Color Brass = Brand.Gold;
 	}
 }
