@@ -1129,7 +1129,7 @@ namespace Privovik.Pos {
 				box.Controls.Add(Brand.Button("Remove merchant logo", delegate { shop.Set("merchant_logo", ""); RefreshShopMark(); Settings(); }));
 			}
 			box.Controls.Add(Label("Stock", 14, true));
-			var stockMode = Options("Goods only", "Services only", "Both");
+			var stockMode = Options(Shop.GoodsOnly, Shop.ServicesOnly, Shop.Both);
 			stockMode.AccessibleName = "Stock option";
 			// Selects the saved mode so saving without changes keeps it.
 			stockMode.SelectedItem = shop.StockMode;
@@ -1672,8 +1672,8 @@ namespace Privovik.Pos {
 			root.Controls.Add(hero);
 			// In services-only mode this counts services. Otherwise it counts goods with stock
 			// above zero. Low stock means 5 units or fewer, the same line the stock tiles use.
-			string items = shop.StockMode == "Services only" ? shop.Db.One("SELECT count(*) FROM product WHERE kind='Service'") : shop.Db.One("SELECT count(*) FROM product WHERE kind='Goods' AND stock>0");
-			string stockSub = shop.StockMode == "Services only" ? "Active services" : shop.Db.One("SELECT count(*) FROM product WHERE kind='Goods' AND stock<=5") + " low stock (≤5)";
+			string items = shop.StockMode == Shop.ServicesOnly ? shop.Db.One("SELECT count(*) FROM product WHERE kind='Service'") : shop.Db.One("SELECT count(*) FROM product WHERE kind='Goods' AND stock>0");
+			string stockSub = shop.StockMode == Shop.ServicesOnly ? "Active services" : shop.Db.One("SELECT count(*) FROM product WHERE kind='Goods' AND stock<=5") + " low stock (≤5)";
 			string creditOpen = "0", payables = "0", expensesToday = "0";
 			if (owner) {
 				// Customers owe credit sales minus repayments. Suppliers are owed invoices minus
@@ -1700,7 +1700,7 @@ namespace Privovik.Pos {
 				stats.Controls.Add(KpiCard("In Stock · Expenses", items + " items", "Expenses: KSh " + Shop.Money(expensesToday), "stock", Brand.Purple, Brand.PurpleSoft), 3, 0);
 			}
 			else {
-				stats.Controls.Add(KpiCard(shop.StockMode == "Services only" ? "Services" : "Items in Stock", items, stockSub, "stock", Brand.Purple, Brand.PurpleSoft), 2, 0);
+				stats.Controls.Add(KpiCard(shop.StockMode == Shop.ServicesOnly ? "Services" : "Items in Stock", items, stockSub, "stock", Brand.Purple, Brand.PurpleSoft), 2, 0);
 				stats.Controls.Add(KpiCard("Shift Status", open == "" ? "Closed" : "Open", "Operator: " + shop.Operator, "lock", open == "" ? Brand.Amber : Brand.Teal, open == "" ? Brand.AmberSoft : Brand.EmeraldSoft), 3, 0);
 			}
 			root.Controls.Add(stats);
@@ -2110,8 +2110,8 @@ namespace Privovik.Pos {
 			searchBar.Controls.Add(Label("Find item", 9.5f, true));
 			searchBar.Controls.Add(Brand.InputShell(find, 220));
 			if (owner) {
-				if (mode != "Services only") searchBar.Controls.Add(Brand.Button("Add goods", NewItem));
-				if (mode != "Goods only") searchBar.Controls.Add(Brand.Button("Register service", delegate { RegisterCatalogueItem(true); }, true));
+				if (mode != Shop.ServicesOnly) searchBar.Controls.Add(Brand.Button("Add goods", NewItem));
+				if (mode != Shop.GoodsOnly) searchBar.Controls.Add(Brand.Button("Register service", delegate { RegisterCatalogueItem(true); }, true));
 			}
 			left.Controls.Add(catalogue);
 			left.Controls.Add(searchBar);
@@ -2357,10 +2357,10 @@ namespace Privovik.Pos {
 				using (var lb = new SolidBrush(Brand.BlueSoft)) g.FillPath(lb, lp);
 				LoginView.Icon(g, "stock", Brand.Blue, Brand.S(12), Brand.S(22), Brand.S(22));
 			};
-			var banTitle = Ink(mode == "Services only" ? "Service register" : "Stock register", 16.5f, true, Brand.Ink);
+			var banTitle = Ink(mode == Shop.ServicesOnly ? "Service register" : "Stock register", 16.5f, true, Brand.Ink);
 			banTitle.Location = new Point(Brand.S(56), Brand.S(8));
 			var banSub = Ink(
-				mode == "Services only"
+				mode == Shop.ServicesOnly
 					? counts[0] + " registered services"
 					: counts[0] + " catalogue items   ·   " + counts[1] + " units on hand   ·   " + counts[2] + " sold out",
 				9, false, Brand.Muted
@@ -2491,7 +2491,7 @@ namespace Privovik.Pos {
 			bar.RowStyles.Add(new RowStyle(SizeType.Percent, 42));
 			bar.RowStyles.Add(new RowStyle(SizeType.Percent, 58));
 			var values = new Label[4];
-			string[] titles = { "TODAY'S SALES", "TRANSACTIONS", shop.StockMode == "Services only" ? "SERVICES" : "ITEMS IN STOCK", "SHIFT STATUS" };
+			string[] titles = { "TODAY'S SALES", "TRANSACTIONS", shop.StockMode == Shop.ServicesOnly ? "SERVICES" : "ITEMS IN STOCK", "SHIFT STATUS" };
 			for (int i = 0; i < 4; i++) {
 				var title = Label(titles[i], 8, true);
 				title.ForeColor = Color.FromArgb(148, 163, 184);
@@ -2507,7 +2507,7 @@ namespace Privovik.Pos {
 				string[] totals = shop.Db.Run("SELECT COALESCE(SUM(total),0),COUNT(*) FROM sale WHERE substr(sold,1,10)=?", DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))[0];
 				values[0].Text = "KSh " + Shop.Money(totals[0]);
 				values[1].Text = totals[1];
-				values[2].Text = shop.StockMode == "Services only" ? shop.Db.One("SELECT COUNT(*) FROM product WHERE kind='Service'") : shop.Db.One("SELECT COUNT(*) FROM product WHERE kind='Goods' AND stock>0");
+				values[2].Text = shop.StockMode == Shop.ServicesOnly ? shop.Db.One("SELECT COUNT(*) FROM product WHERE kind='Service'") : shop.Db.One("SELECT COUNT(*) FROM product WHERE kind='Goods' AND stock>0");
 				bool open = shop.OpenShift != "";
 				values[3].Text = open ? "● Open" : "● Closed";
 				values[3].ForeColor = open ? Color.FromArgb(52, 211, 153) : Color.FromArgb(251, 191, 36);
