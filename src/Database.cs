@@ -8,7 +8,7 @@ using System.Text;
 namespace Privovik.Pos {
 internal sealed class Database:IDisposable {
     const string Lib="winsqlite3.dll";
-    const System.Runtime.InteropServices.CallingConvention C=System.Runtime.InteropServices.CallingConvention.Cdecl;
+    const CallingConvention C=CallingConvention.Cdecl;
     IntPtr db;internal readonly string PathName;
     [DllImport(Lib,CallingConvention=C)] static extern int sqlite3_open_v2(byte[] path,out IntPtr db,int flags,IntPtr vfs);
     [DllImport(Lib,CallingConvention=C)] static extern int sqlite3_close(IntPtr db);

@@ -169,8 +169,7 @@ namespace Privovik.Pos {
 		private static TextBox Field(bool secret = false) {
 			// Masked fields hold PINs, so they are capped at 8 characters to match the "4–8
 			// digits" labels. Every other field allows 100.
-			var box = new TextBox { Width = 270, UseSystemPasswordChar = secret, MaxLength = secret ? 8 : 100, Margin = new Padding(4, 2, 4, 8) };
-			return box;
+			return new TextBox { Width = 270, UseSystemPasswordChar = secret, MaxLength = secret ? 8 : 100, Margin = new Padding(4, 2, 4, 8) };
 		}
 
 		/// <summary>
@@ -1052,8 +1051,7 @@ namespace Privovik.Pos {
 
 		/// <summary>
 		/// Wraps a settings column in a scrolling panel. Each child scrolls into view when it gets
-		/// focus, so tabbing never lands on a hidden field. `current` is copied per pass so each
-		/// handler keeps its own control.
+		/// focus, so tabbing never lands on a hidden field.
 		/// </summary>
 		private static Panel SettingsViewport(FlowLayoutPanel content, string name) {
 			var viewport = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = Color.White, AccessibleName = name };
@@ -1061,8 +1059,7 @@ namespace Privovik.Pos {
 			content.Location = Point.Empty;
 			viewport.Controls.Add(content);
 			foreach (Control child in content.Controls) {
-				Control current = child;
-				current.Enter += delegate { viewport.ScrollControlIntoView(current); };
+				child.Enter += delegate { viewport.ScrollControlIntoView(child); };
 			}
 			return viewport;
 		}
@@ -1292,10 +1289,10 @@ namespace Privovik.Pos {
 				rows.Rows.Add(DateTimeOffset.Parse(row[0]).ToString("g"), row[1], row[2], row[3], row[4], Shop.Money(row[5]), row[6]);
 			}
 			var actions = Bar();
-			// Each button gets its own copy of the kind for its handler.
+			// The foreach variable is a fresh copy each time through, so each button keeps its own
+			// kind.
 			foreach (var kind in new[] { "Expense", "Repayment", "Supplier payment" }) {
-				var selected = kind;
-				actions.Controls.Add(Brand.Button(selected, delegate { RecordMovement(selected); }));
+				actions.Controls.Add(Brand.Button(kind, delegate { RecordMovement(kind); }));
 			}
 			actions.Controls.Add(Brand.Button("Balances", Balances));
 			actions.Controls.Add(Brand.Button("Staff accounts", StaffAccounts));
@@ -1742,7 +1739,7 @@ namespace Privovik.Pos {
 				// 30 and credit 20 out of 100, the ends fall at 150, 240 and 300.
 				for (int i = 0; i < 3; i++) {
 					runningSum += decimal.Parse(totals[i + 2], CultureInfo.InvariantCulture);
-					int end = (int)((decimal)mixBar.Width * runningSum / totalSales);
+					int end = (int)(mixBar.Width * runningSum / totalSales);
 					if (end > x) using (var b = new SolidBrush(mixColors[i])) g.FillRectangle(b, x, 0, end - x, mixBar.Height);
 					x = end;
 				}
@@ -2324,8 +2321,7 @@ namespace Privovik.Pos {
 			// A new search starts again at the first page.
 			find.TextChanged += delegate { first = 0; fill(); };
 			info.Resize += delegate {
-				int g = 120;
-				int width = Math.Max(g, info.ClientSize.Width - 52);
+				int width = Math.Max(120, info.ClientSize.Width - 52);
 				foreach (var child in new[] { name, balanceLabel, price, code, deliveries, message }) child.MaximumSize = new Size(width, 0);
 			};
 			var split = new TableLayoutPanel {
