@@ -1489,10 +1489,10 @@ namespace Privovik.Pos {
 				using (var badgeBrush = new SolidBrush(softBg)) g.FillPath(badgeBrush, badge);
 				LoginView.Icon(g, icon, accent, Brand.S(26), Brand.S(26), Brand.S(20));
 			};
-			var t = new Label { Text = title, Font = Brand.SemiBold(8.5f), ForeColor = Brand.Muted, BackColor = Color.White, Location = new Point(Brand.S(70), Brand.S(16)), AutoSize = true, UseMnemonic = false };
-			var v = new Label { Text = value, Font = Brand.Type(14.5f, true), ForeColor = Brand.Ink, BackColor = Color.White, Location = new Point(Brand.S(70), Brand.S(38)), AutoSize = true, UseMnemonic = false };
-			var s2 = new Label { Text = sub, Font = Brand.Medium(8.5f), ForeColor = accent, BackColor = Color.White, Location = new Point(Brand.S(16), Brand.S(82)), AutoSize = true, UseMnemonic = false };
-			card.Controls.AddRange(new Control[] { t, v, s2 });
+			var titleLabel = new Label { Text = title, Font = Brand.SemiBold(8.5f), ForeColor = Brand.Muted, BackColor = Color.White, Location = new Point(Brand.S(70), Brand.S(16)), AutoSize = true, UseMnemonic = false };
+			var valueLabel = new Label { Text = value, Font = Brand.Type(14.5f, true), ForeColor = Brand.Ink, BackColor = Color.White, Location = new Point(Brand.S(70), Brand.S(38)), AutoSize = true, UseMnemonic = false };
+			var subLabel = new Label { Text = sub, Font = Brand.Medium(8.5f), ForeColor = accent, BackColor = Color.White, Location = new Point(Brand.S(16), Brand.S(82)), AutoSize = true, UseMnemonic = false };
+			card.Controls.AddRange(new Control[] { titleLabel, valueLabel, subLabel });
 			return card;
 		}
 
@@ -2156,11 +2156,11 @@ namespace Privovik.Pos {
 				bool goods = selected[2] == "Goods";
 				name.Text = selected[1];
 				balanceLabel.Text = goods ? selected[4] + " units on hand" : "Registered service";
-				long saleP = long.Parse(selected[3]);
+				long sellingPrice = long.Parse(selected[3]);
 				long cost = long.Parse(shop.Db.One("SELECT coalesce(cost,0) FROM product WHERE id=?", product));
 				// Cost and profit per unit are shown only to the owner, and only when a cost is
 				// recorded. For example, price 120 and cost 90 show "Profit 30.00".
-				string costHint = owner && cost > 0 ? "   ·   Cost KSh " + Shop.Money(cost) + " (Profit " + Shop.Money(saleP - cost) + ")" : "";
+				string costHint = owner && cost > 0 ? "   ·   Cost KSh " + Shop.Money(cost) + " (Profit " + Shop.Money(sellingPrice - cost) + ")" : "";
 				price.Text = "Selling price   KSh " + Shop.Money(selected[3]) + costHint;
 				string barcode = shop.Db.One("SELECT code FROM barcode WHERE product_id=?", product);
 				code.Text = barcode == "" ? "Barcode not assigned" : "Barcode   " + barcode;
@@ -2286,7 +2286,7 @@ namespace Privovik.Pos {
 						Color badgeFg = isSelected ? Color.White : isGoods ? (qtyCount <= 0 ? Brand.Rose : qtyCount <= 5 ? Brand.Amber : Brand.Teal) : Brand.Muted;
 						Color badgeBg = isSelected ? Color.FromArgb(29, 78, 216) : isGoods ? (qtyCount <= 0 ? Brand.RoseSoft : qtyCount <= 5 ? Brand.AmberSoft : Brand.EmeraldSoft) : Brand.Ice;
 						var badgeRect = new Rectangle(Brand.S(12), Brand.S(64), Math.Min(tile.Width - Brand.S(24), Brand.S(116)), Brand.S(24));
-						using (var bPath = Brand.RoundedRect(badgeRect, Brand.S(8))) using (var bBg = new SolidBrush(badgeBg)) g.FillPath(bBg, bPath);
+						using (var badgePath = Brand.RoundedRect(badgeRect, Brand.S(8))) using (var badgeBrush = new SolidBrush(badgeBg)) g.FillPath(badgeBrush, badgePath);
 						TextRenderer.DrawText(g, badgeText, Brand.SemiBold(8f), badgeRect, badgeFg, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
 					};
 					// The old tile is repainted to drop its highlight, then the new one to take
@@ -2349,8 +2349,8 @@ namespace Privovik.Pos {
 			banner.Paint += delegate(object sender, PaintEventArgs e) {
 				var g = e.Graphics;
 				g.SmoothingMode = SmoothingMode.AntiAlias;
-				using (var lp = Brand.RoundedRect(new Rectangle(2, Brand.S(12), Brand.S(44), Brand.S(44)), Brand.S(12)))
-				using (var lb = new SolidBrush(Brand.BlueSoft)) g.FillPath(lb, lp);
+				using (var badge = Brand.RoundedRect(new Rectangle(2, Brand.S(12), Brand.S(44), Brand.S(44)), Brand.S(12)))
+				using (var tint = new SolidBrush(Brand.BlueSoft)) g.FillPath(tint, badge);
 				LoginView.Icon(g, "stock", Brand.Blue, Brand.S(12), Brand.S(22), Brand.S(22));
 			};
 			var banTitle = Ink(mode == Shop.ServicesOnly ? "Service register" : "Stock register", 16.5f, true, Brand.Ink);
