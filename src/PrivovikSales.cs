@@ -141,8 +141,7 @@ namespace Privovik.Pos {
                 // A row that does not fit ends the page, and the next page resumes at this index.
                 // A page that has placed no row throws instead of ending.
                 if (y + rowHeight > height) {
-                    if (copied == index && !first) throw new InvalidOperationException("Choose a taller printable paper size.");
-                    if (copied == index && first) throw new InvalidOperationException("Choose a taller printable paper size.");
+                    if (copied == index) throw new InvalidOperationException("Choose a taller printable paper size.");
                     more = true; return y;
                 }
                 Text(g, line[0], 15, true, Brand.Navy, new RectangleF(0, y, item, 0));
