@@ -1289,8 +1289,6 @@ namespace Privovik.Pos {
 				rows.Rows.Add(DateTimeOffset.Parse(row[0]).ToString("g"), row[1], row[2], row[3], row[4], Shop.Money(row[5]), row[6]);
 			}
 			var actions = Bar();
-			// The foreach variable is a fresh copy each time through, so each button keeps its own
-			// kind.
 			foreach (var kind in new[] { "Expense", "Repayment", "Supplier payment" }) {
 				actions.Controls.Add(Brand.Button(kind, delegate { RecordMovement(kind); }));
 			}
